@@ -96,14 +96,16 @@ public abstract class WalkTest : IDisposable
     /// <summary>Hosts a walk here and lets the players join it, each from its own stand-in game.</summary>
     protected Peer[] HostWith(int players, string? config = null)
     {
-        int port = FreePort();
-        Walk.Host(port);
-        return Enumerable.Range(0, players).Select(_ => Join(port, config)).ToArray();
+        Port = FreePort();
+        Walk.Host(Port);
+        return Enumerable.Range(0, players).Select(_ => Join(config)).ToArray();
     }
 
-    protected Peer Join(int port, string? config = null)
+    protected int Port { get; private set; }
+
+    protected Peer Join(string? config = null)
     {
-        var peer = new Peer("join", port, config);
+        var peer = new Peer("join", Port, config);
         peers.Add(peer);
         int before = PlayerCharacter.allPlayerCharacters.Count;
         Until(() => PlayerCharacter.allPlayerCharacters.Count > before && peer.Printed("Joined the walk."));
