@@ -100,7 +100,8 @@ internal static class LeashNet
     internal static void RebroadcastCurrentLinks()
     {
         if (!NetworkServer.active) return;
-        foreach (LeashLink link in LeashState.All)
+        // Relay sets each link again in host mode, so the loop walks a copy.
+        foreach (LeashLink link in new List<LeashLink>(LeashState.All))
         {
             Relay(SyncAttach, link.HolderId, link.TargetId, link.Length, link.Colour);
         }
@@ -108,7 +109,7 @@ internal static class LeashNet
 
     private static void SendCommand(byte packetType, uint holderId, uint targetId, float length, Color colour)
     {
-        if (!NetworkClient.active || NetworkClient.connection == null) return;
+        if (!NetworkClient.active || NetworkClient.connection == null || !LeashController.TryGetLocalNetId(out uint senderId)) return;
 
         NetworkWriterPooled message = NetworkWriterPool.Get();
         try
@@ -116,9 +117,9 @@ internal static class LeashNet
             // Written in the order Mirror reads a CommandMessage: message id, netId, component
             // index, function hash, payload.
             message.WriteUShort(NetworkMessages.GetId<CommandMessage>());
-            // The holder id goes in netId; the host drops commands whose netId is not the sender's
-            // own player.
-            message.WriteUInt(holderId);
+            // The sender's own player id goes in netId; the host drops commands whose netId is not
+            // the sender's own player.
+            message.WriteUInt(senderId);
             message.WriteByte(0);
             message.WriteUShort(FunctionHash);
             message.WriteBytesAndSize(BuildPayload(packetType, holderId, targetId, length, colour));

@@ -26,7 +26,7 @@ public sealed class NetworkTests : WalkTest
         Peer bob = HostWith(1, ConfigWith("AttachRangeMetres", "8"))[0];
         Type("key L");
         Assert.Equal((1u, 2u), Links.Select(l => (l.HolderId, l.TargetId)).Single());
-        Assert.Contains(bob.ShowUntil(this, "rope from"), line => line.StartsWith("rope from"));
+        bob.ShowUntil(this, Shows(1));
         Until(() => UnityEngine.Object.FindObjectsOfType<LineRenderer>().Length == 2);
         Type("key L");
         Assert.Empty(Links);
@@ -48,7 +48,7 @@ public sealed class NetworkTests : WalkTest
         bob.Type("key L");
         Until(() => Links.Length == 1);
         Assert.Equal((2u, 1u), (Links[0].HolderId, Links[0].TargetId));
-        Assert.Contains(bob.ShowUntil(this, "collar at"), line => line.StartsWith("rope from"));
+        Assert.True(Shows(1)(bob.ShowUntil(this, Shows(1, "collar at"))));
     }
 
     [Fact]
@@ -56,14 +56,14 @@ public sealed class NetworkTests : WalkTest
     {
         Peer bob = HostWith(1)[0];
         Type("key L");
-        bob.ShowUntil(this, "rope from");
+        bob.ShowUntil(this, Shows(1));
         bob.Type("key L");
         Until(() => bob.Printed("Leashed players cannot hold a leash."));
         Assert.Single(Links);
 
         Type("key L");
         Assert.Empty(Links);
-        bob.ShowUntil(this, "rope from", present: false);
+        bob.ShowUntil(this, Shows(0));
         Until(() => UnityEngine.Object.FindObjectsOfType<LineRenderer>().Length == 0);
     }
 
@@ -72,13 +72,13 @@ public sealed class NetworkTests : WalkTest
     {
         Peer[] players = HostWith(2);
         Type("key L");
-        players[1].ShowUntil(this, "rope from");
+        players[1].ShowUntil(this, Shows(1));
 
         Peer late = Join();
-        late.ShowUntil(this, "rope from", seconds: 5);
+        late.ShowUntil(this, Shows(1), seconds: 5);
 
         Walk.Quit();
-        late.ShowUntil(this, "rope from", present: false);
+        late.ShowUntil(this, Shows(0));
     }
 
     private const byte Attach = 1, Release = 2, Colour = 5, Length = 6;

@@ -26,6 +26,7 @@ public abstract class WalkTest : IDisposable
     protected static readonly string ConfigAtLoad;
     protected static readonly StringWriter Output = new();
     protected readonly Walk Walk = new();
+    private readonly int outputStart = Output.ToString().Length;
     private readonly List<Peer> peers = new();
 
     static WalkTest()
@@ -54,6 +55,9 @@ public abstract class WalkTest : IDisposable
         // One frame lets the controller drop the ropes of this test's links.
         Walk.Frame();
     }
+
+    /// <summary>What this process has printed since the test began.</summary>
+    protected string Printed => Output.ToString()[outputStart..];
 
     protected static int FreePort()
     {
@@ -122,6 +126,10 @@ public abstract class WalkTest : IDisposable
     protected static PlayerCharacter Player(uint netId) =>
         PlayerCharacter.allPlayerCharacters.Single(p => p.playerNetworking.netId == netId);
 
+    /// <summary>A check that a show prints that many lines starting with the text.</summary>
+    protected static Func<string[], bool> Shows(int count, string start = "rope from") =>
+        shown => shown.Count(line => line.StartsWith(start)) == count;
+
     private protected static LeashLink[] Links => LeashState.All.ToArray();
 
     protected static string ConfigWith(string key, string value) =>
@@ -178,11 +186,11 @@ public abstract class WalkTest : IDisposable
             return Lines.Skip(from).TakeWhile(line => !line.Contains(end)).ToArray();
         }
 
-        /// <summary>Shows until a line starting with the text appears (or, with present false, none does).</summary>
-        public string[] ShowUntil(WalkTest test, string start, bool present = true, double seconds = 10)
+        /// <summary>Shows until what is shown passes the check.</summary>
+        public string[] ShowUntil(WalkTest test, Func<string[], bool> check, double seconds = 10)
         {
             string[] shown = Array.Empty<string>();
-            test.Until(() => (shown = Show(test)).Any(line => line.StartsWith(start)) == present, seconds);
+            test.Until(() => check(shown = Show(test)), seconds);
             return shown;
         }
 
