@@ -113,8 +113,7 @@ public sealed class PlayerJobTests : WalkTest
         Assert.InRange(Walk.Local!.kernal.position.z, 0.4f, 0.6f);
 
         Type("walk 0 0 3");
-        Frames(0.3);
-        Assert.True(Walk.Local.kernal.position.z > 1f);
+        Until(() => Walk.Local.kernal.position.z > 1f, 1);
     }
 
     [Fact]

@@ -57,7 +57,9 @@ public sealed class Walk
         {
             conn.identity = new NetworkIdentity(nextNetId++);
             conn.isReady = true;
-            conn.Send(Write<WelcomeMessage>(w => w.WriteUInt(conn.identity.netId)).ToArraySegment(), Channels.Reliable);
+            NetworkWriterPooled welcome = Write<WelcomeMessage>(w => w.WriteUInt(conn.identity.netId));
+            conn.Send(welcome.ToArraySegment(), Channels.Reliable);
+            NetworkWriterPool.Return(welcome);
         };
         NetworkServer.OnDisconnectedEvent = conn =>
         {

@@ -12,7 +12,6 @@ public sealed class PlayerCharacter
     public static readonly List<PlayerCharacter> allPlayerCharacters = new();
 
     public readonly bool isLocalPlayer;
-    public readonly GameObject body;
     /// <summary>The body, standing on the ground at its position.</summary>
     public readonly Transform kernal;
     public readonly Transform cameraTransform;
@@ -30,7 +29,7 @@ public sealed class PlayerCharacter
     {
         this.isLocalPlayer = isLocalPlayer;
         playerNetworking = new PlayerNetworking { netId = netId };
-        body = new GameObject($"Player {netId}");
+        var body = new GameObject($"Player {netId}");
         kernal = body.transform;
         rb = body.AddComponent<Rigidbody>();
         cameraTransform = new GameObject("Camera").transform;
