@@ -198,6 +198,7 @@ public abstract class WalkTest : IDisposable
         {
             if (!process.HasExited) process.Kill(true);
             process.WaitForExit();
+            Directory.Delete(Folder, true);
         }
     }
 }
