@@ -150,12 +150,12 @@ public sealed class Walk
         fixedTime = Math.Max(fixedTime, Time.unscaledTime - 5 * FixedStep);
         for (; fixedTime + FixedStep <= Time.unscaledTime; fixedTime += FixedStep)
         {
-            foreach (PlayerCharacter player in PlayerCharacter.allPlayerCharacters.ToList()) player.mover.FixedUpdate();
+            foreach (PlayerCharacter player in PlayerCharacter.allPlayerCharacters) player.mover.FixedUpdate();
             if (Local != null) Local.Place(Local.kernal.position + Local.rb.linearVelocity * FixedStep, look, crouch, grounded);
         }
 
         SendToBehaviours("Update");
-        foreach (PlayerCharacter player in PlayerCharacter.allPlayerCharacters.ToList()) player.arms.LateUpdate();
+        foreach (PlayerCharacter player in PlayerCharacter.allPlayerCharacters) player.arms.LateUpdate();
         SendToBehaviours("LateUpdate");
         GUILayout.pass = new GUIPass();
         SendToBehaviours("OnGUI");
