@@ -108,7 +108,7 @@ public sealed class LeashController(System.IntPtr pointer) : MonoBehaviour(point
             // the last point would duplicate the first.
             for(int i=0;i<collar.positionCount;i++){float angle=(i/(float)collar.positionCount)*Mathf.PI*2f;collar.SetPosition(i,new Vector3(Mathf.Cos(angle),0,Mathf.Sin(angle))*radius);}}
         }
-        internal void Dispose() { Object.Destroy(ropeObject); Object.Destroy(collarObject); }
+        internal void Dispose() { Object.Destroy(rope.sharedMaterial); Object.Destroy(collar.sharedMaterial); Object.Destroy(ropeObject); Object.Destroy(collarObject); }
         /// <summary>
         /// Yaw only. When forward is nearly vertical there is no usable yaw, so identity is
         /// returned.

@@ -63,23 +63,25 @@ internal static class LeashNet
     internal static void RebroadcastCurrentLinks()
     {
         if (!NetworkServer.active) return;
-        foreach (LeashLink link in LeashState.All)
+        // Relay sets each link again in host mode, so the loop walks a copy.
+        foreach (LeashLink link in new System.Collections.Generic.List<LeashLink>(LeashState.All))
             Relay(SyncAttach, link.HolderId, link.TargetId, link.Length, link.Colour);
     }
 
     /// <summary>
     /// Builds a CommandMessage by hand: message id, netId, component index 0, hash, payload.
-    /// holderId goes out as the netId, which the server checks against the sender's identity.
+    /// The sender's own player id goes out as the netId, which the server checks against the
+    /// sender's identity.
     /// Length is sent as 0 because the server ignores it.
     /// </summary>
     private static void SendCommand(byte packetType, uint holderId, uint targetId, Color colour)
     {
-        if (!NetworkClient.active || NetworkClient.connection == null) return;
+        if (!NetworkClient.active || NetworkClient.connection == null || !LeashController.TryGetLocalNetId(out uint senderId)) return;
         NetworkWriterPooled writer = NetworkWriterPool.Get();
         try
         {
             writer.WriteUShort(NetworkMessages.GetId<CommandMessage>());
-            writer.WriteUInt(holderId);
+            writer.WriteUInt(senderId);
             writer.WriteByte(0);
             writer.WriteUShort(FunctionHash);
             writer.WriteBytesAndSize(BuildPayload(packetType, holderId, targetId, 0, colour));
