@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Tests;
 
-public sealed class MendTests : WalkTest
+public sealed class LinkSyncTests : WalkTest
 {
     [Fact]
     public void AJoinedLeashedPlayerFreesThemselvesWithBackspace()
