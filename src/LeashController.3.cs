@@ -66,15 +66,14 @@ public sealed class LeashController(System.IntPtr pointer) : MonoBehaviour(point
             float crouchness=target.croucher==null?0f:target.croucher.smoothedCrouchness;
             float sink=NeckHeightBaseline+LeashConfig.CollarHeightOffset.Value-crouchDrop;
             Vector3 end=uprighter==null?target.kernal.position+Vector3.up*(1.7f-crouchDrop):uprighter.position+Vector3.up*sink;
-            Transform? target_head=target.registry==null?null:target.registry.headBone;
-            Transform body=target.kernal;
+            Transform? headBone=target.registry==null?null:target.registry.headBone;
             Vector3 collarPoint=end;
             // Anchor the collar to the head bone so head pose changes are visible.
             // Reapply the grounded offset translated and level, leaving only the bone pitch.
-            if (target_head!=null){if(collarBone!=target_head)hasStandingBonePosition=false;Vector3 boneLocalPosition=target.kernal.InverseTransformPoint(target_head.position);bool targetGrounded=target.ground!=null&&target.ground.isGrounded;if(crouchness<0.01f&&targetGrounded){collarBone=target_head;collarOffsetFromBone=Quaternion.Inverse(LevelRotation(target.kernal))*(end-target_head.position);standingBoneLocalPosition=boneLocalPosition;hasStandingBonePosition=true;}collarPoint=collarBone==target_head&&hasStandingBonePosition?target_head.position+LevelRotation(target.kernal)*collarOffsetFromBone:end;if(hasStandingBonePosition&&!(crouchness<0.01f&&targetGrounded)){Vector3 boneHorizontalMovement=boneLocalPosition-standingBoneLocalPosition;boneHorizontalMovement.y=0f;float horizontalFollow=crouchness>=0.01f?LeashConfig.CrouchHorizontalFollow.Value:targetGrounded?1f:LeashConfig.JumpHorizontalFollow.Value;collarPoint-=LevelRotation(target.kernal)*boneHorizontalMovement*(1f-horizontalFollow);}}
-            Quaternion levelForward=LevelRotation(body);
+            if (headBone!=null){if(collarBone!=headBone)hasStandingBonePosition=false;Vector3 boneLocalPosition=target.kernal.InverseTransformPoint(headBone.position);bool targetGrounded=target.ground!=null&&target.ground.isGrounded;if(crouchness<0.01f&&targetGrounded){collarBone=headBone;collarOffsetFromBone=Quaternion.Inverse(LevelRotation(target.kernal))*(end-headBone.position);standingBoneLocalPosition=boneLocalPosition;hasStandingBonePosition=true;}collarPoint=collarBone==headBone&&hasStandingBonePosition?headBone.position+LevelRotation(target.kernal)*collarOffsetFromBone:end;if(hasStandingBonePosition&&!(crouchness<0.01f&&targetGrounded)){Vector3 boneHorizontalMovement=boneLocalPosition-standingBoneLocalPosition;boneHorizontalMovement.y=0f;float horizontalFollow=crouchness>=0.01f?LeashConfig.CrouchHorizontalFollow.Value:targetGrounded?1f:LeashConfig.JumpHorizontalFollow.Value;collarPoint-=LevelRotation(target.kernal)*boneHorizontalMovement*(1f-horizontalFollow);}}
+            Quaternion levelForward=LevelRotation(target.kernal);
             // At 0, the collar stays level with body yaw; at 1, it copies the head rotation.
-            Quaternion collarRotation=target_head==null?levelForward:Quaternion.Slerp(levelForward,target_head.rotation,LeashConfig.CollarTiltFollow.Value);
+            Quaternion collarRotation=headBone==null?levelForward:Quaternion.Slerp(levelForward,headBone.rotation,LeashConfig.CollarTiltFollow.Value);
             // Tilt is about the body's right axis, scaled by crouch: 12 degrees at half crouch
             // gives 6.
             if(crouchness>0.01f){collarRotation=Quaternion.AngleAxis(LeashConfig.CrouchTiltDegrees.Value*crouchness,levelForward*Vector3.right)*collarRotation;}
@@ -103,10 +102,10 @@ public sealed class LeashController(System.IntPtr pointer) : MonoBehaviour(point
             for(int i=0;i<rope.positionCount;i++){float t=i/(float)(rope.positionCount-1);float height=Mathf.Sin(t*Mathf.PI)*0.130f;rope.SetPosition(i,Vector3.Lerp(start,finish,t)+Vector3.down*height);}
             bool showCollarForViewer=LeashConfig.ShowCollar.Value&&!localFirstPerson;
             collarObject.SetActive(showCollarForViewer);
-            if(showCollarForViewer){collarObject.transform.SetPositionAndRotation(collarPoint,collarRotation);collar.widthMultiplier=0.035f*visibleScale;float radius=scaledCollarRadius;
+            if(showCollarForViewer){collarObject.transform.SetPositionAndRotation(collarPoint,collarRotation);collar.widthMultiplier=0.035f*visibleScale;
             // Divides by the count, not count minus one, because loop closes the ring; otherwise
             // the last point would duplicate the first.
-            for(int i=0;i<collar.positionCount;i++){float angle=(i/(float)collar.positionCount)*Mathf.PI*2f;collar.SetPosition(i,new Vector3(Mathf.Cos(angle),0,Mathf.Sin(angle))*radius);}}
+            for(int i=0;i<collar.positionCount;i++){float angle=(i/(float)collar.positionCount)*Mathf.PI*2f;collar.SetPosition(i,new Vector3(Mathf.Cos(angle),0,Mathf.Sin(angle))*scaledCollarRadius);}}
         }
         internal void Dispose() { Object.Destroy(rope.sharedMaterial); Object.Destroy(collar.sharedMaterial); Object.Destroy(ropeObject); Object.Destroy(collarObject); }
         /// <summary>
@@ -181,7 +180,7 @@ public sealed class LeashController(System.IntPtr pointer) : MonoBehaviour(point
         Vector3 lookDirection=local.cameraTransform.forward;
         // A dot product of 0.8 is about 37 degrees off centre. Each hit raises the bar, so the
         // most centred candidate wins, not the nearest.
-        float closestNoticeableAlignment=0.8f;
+        float bestAlignment=0.8f;
         PlayerCharacter? nearbyPlayer=null;
         var others=PlayerCharacter.allPlayerCharacters;
         for(int i=0;i<others.Count;i++){
@@ -192,9 +191,9 @@ public sealed class LeashController(System.IntPtr pointer) : MonoBehaviour(point
             // Very close candidates are skipped to avoid dividing by a near-zero distance.
             if(distance>LeashConfig.AttachRange.Value||distance<0.01f)continue;
             float alignment=Vector3.Dot(lookDirection,toCandidate/distance);
-            if(alignment<=closestNoticeableAlignment)continue;
+            if(alignment<=bestAlignment)continue;
             nearbyPlayer=candidate;
-            closestNoticeableAlignment=alignment;
+            bestAlignment=alignment;
         }
         return nearbyPlayer;
     }

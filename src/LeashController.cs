@@ -472,7 +472,6 @@ public sealed class LeashController : MonoBehaviour
                 ? target.kernal.position + Vector3.up * (1.7f - crouchHeadDrop)
                 : targetUprighter.position + Vector3.up * collarHeight;
             var neckBone = target.registry == null ? null : target.registry.headBone;
-            var targetUp = target.kernal;
             var fixedCollarPosition = collarPosition;
             if (neckBone != null)
             {
@@ -536,7 +535,7 @@ public sealed class LeashController : MonoBehaviour
                     fixedCollarPosition -= LevelRotation(target.kernal) * movedBonePosition * (1f - horizontalFollow);
                 }
             }
-            var bodyRotation = LevelRotation(targetUp);
+            var bodyRotation = LevelRotation(target.kernal);
             var collarRotation = neckBone == null
                 ? bodyRotation
                 : Quaternion.Slerp(bodyRotation, neckBone.rotation, LeashConfig.CollarTiltFollow.Value);
@@ -575,13 +574,12 @@ public sealed class LeashController : MonoBehaviour
             if (!showCollarForObserver) return;
             collarObject.transform.SetPositionAndRotation(collarPosition, collarRotation);
             collar.widthMultiplier = 0.035f * localFirstPersonCollarScale;
-            float radius = collarRadius;
             for (int i = 0; i < collar.positionCount; i++)
             {
                 // Twenty points at even angles. The loop closes the ring, so there is no duplicate
                 // point at a full turn.
                 float angle = (float)i / collar.positionCount * Mathf.PI * 2f;
-                collar.SetPosition(i, new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * radius);
+                collar.SetPosition(i, new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * collarRadius);
             }
         }
 
